@@ -1,5 +1,4 @@
 using SelreLin.AppResources;
-using SelreLin.Judge.Services;
 using SelreLin.Judge.ViewModel;
 using System.Globalization;
 using Xamarin.Forms;

@@ -10,7 +10,7 @@ using Rg.Plugins.Popup.Extensions;
 using Serilog;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using SelreLin.AppResources;
+using i18n = SelreLin.AppResources.Resources;
 
 namespace SelreLin.Judge
 {
@@ -64,7 +64,7 @@ namespace SelreLin.Judge
 			btnSend.IsEnabled = enabled;
 
 			// Resend appears only when the list is non-empty and every item is already sent.
-			btnSend.Text = !enabled || _hasUnsent ? Resources.Send : Resources.Resend;
+			btnSend.Text = !enabled || _hasUnsent ? i18n.Send : i18n.Resend;
 		}
 
 		/// <summary>
@@ -83,7 +83,7 @@ namespace SelreLin.Judge
 					return;
 				}
 
-				if (await DisplayAlert(Resources.Resend, Resources.AreYouSure, Resources.Yes, Resources.No))
+				if (await DisplayAlert(i18n.Resend, i18n.AreYouSure, i18n.Yes, i18n.No))
 				{
 					vm.SendMeasurementsListCommand?.Execute(true);
 					RefreshItems();
@@ -99,7 +99,7 @@ namespace SelreLin.Judge
 		{
 			try
 			{
-				if (await DisplayAlert(Resources.Clear, Resources.AreYouSure, Resources.Yes, Resources.No))
+				if (await DisplayAlert(i18n.Clear, i18n.AreYouSure, i18n.Yes, i18n.No))
 				{
 					vm.MeasurementsList.Clear();
 					RefreshItems();
