@@ -23,6 +23,20 @@ namespace SelreLin.Judge.View
         private Color _enabledColor;
         private Color _sentColor;
 
+        public LandingPanel()
+        {
+            InitializeComponent();
+
+            _buttons = new Button[] { btn1, btn2, btn3, btn4, btn5, btn6 };
+
+            // Takes the unselected color from the XAML button style.
+            _disabledColor = btn1.BackgroundColor;
+            _enabledColor = new Color(0.216, 0.455, 0.659);
+            _sentColor = new Color(0, 0.5, 0);
+
+            SizeChanged += LandingPanel_SizeChanged;
+        }
+
         private void LandingPanel_SizeChanged(object sender, EventArgs e)
         {
             // One twentieth of the panel width, clamped to 10..30; e.g. a 400-wide panel gives 20,
