@@ -1,4 +1,4 @@
-using System.Globalization;
+using SelreLin.Judge.Helpers;
 using Xamarin.Forms;
 
 namespace SelreLin.Judge.Controls
@@ -23,9 +23,7 @@ namespace SelreLin.Judge.Controls
 
         static void OnEntryTextChanged(object sender, TextChangedEventArgs e)
         {
-            var isValid = string.IsNullOrEmpty(e.NewTextValue)
-                || decimal.TryParse(e.NewTextValue, NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out _);
-            ((Entry)sender).TextColor = isValid ? Color.Default : Color.Red;
+            ((Entry)sender).TextColor = DecimalHelper.IsEmptyOrNumber(e.NewTextValue) ? Color.Default : Color.Red;
         }
     }
 }

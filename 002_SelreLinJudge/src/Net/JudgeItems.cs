@@ -1,7 +1,7 @@
-using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using SelreLin.Judge.Helpers;
 using SelreLin.Judge.ViewModel;
 using Resources = SelreLin.AppResources.Resources;
 
@@ -113,8 +113,7 @@ namespace SelreLin.Judge.Net
         /// Every number field is empty or a number, read as MeasurementsPanel reads them.
         /// </summary>
         [JsonIgnore]
-        public bool IsValid => new[] { Skis, Height, Crotch, Neck, Arm, Foot }.All(x => string.IsNullOrEmpty(x)
-            || decimal.TryParse(x, NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out _));
+        public bool IsValid => new[] { Skis, Height, Crotch, Neck, Arm, Foot }.All(DecimalHelper.IsEmptyOrNumber);
 
         /// <summary>
         /// The filled fields: "Skis 245, Height 175, Measured by Eva".
