@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using dotMorten.Xamarin.Forms;
@@ -34,6 +35,9 @@ namespace SelreLin.Judge.Controls
     /// </summary>
     public sealed class AutoSuggestBoxCustomBehavior : Behavior<AutoSuggestBox>
     {
+        private IList _source;
+        private IList _filtered;
+
         #region EVENT HANDLERS
 
         /// <summary>
@@ -79,17 +83,22 @@ namespace SelreLin.Judge.Controls
                     return;
                 }
 
-                // The filtered list replaces ItemsSource, so each keystroke narrows what the
-                // previous keystroke left; deleting characters does not bring back removed items.
-                if (autoSuggestBox.ItemsSource is List<object> items)
+                // Each keystroke filters the list that was there before filtering began, so
+                // deleting characters brings back removed items.
+                if (autoSuggestBox.ItemsSource != _filtered)
+                {
+                    _source = autoSuggestBox.ItemsSource;
+                }
+
+                if (_source is List<object> items)
                 {
                     // Keeps only suggestions whose text contains the typed text, ignoring case;
                     // typing "1" against "12" and "31" keeps both. Empty text keeps every item.
-                    autoSuggestBox.ItemsSource = items.Where(item => item.ToString().ToLower().Contains(e.Text.ToLower())).ToList();
+                    autoSuggestBox.ItemsSource = _filtered = items.Where(item => item.ToString().ToLower().Contains(e.Text.ToLower())).ToList();
                 }
-                else if (autoSuggestBox.ItemsSource is List<string> strings)
+                else if (_source is List<string> strings)
                 {
-                    autoSuggestBox.ItemsSource = strings.Where(item => item.ToLower().Contains(e.Text.ToLower())).ToList();
+                    autoSuggestBox.ItemsSource = _filtered = strings.Where(item => item.ToLower().Contains(e.Text.ToLower())).ToList();
                 }
                 else
                 {
