@@ -50,7 +50,7 @@ namespace SelreLin.Judge.ViewModel
             SendEquipmentControlItemCommand = new AsyncCommand<EquipmentControlItem>(SendEquipmentControlItem);
             SendMeasurementsListCommand = new AsyncCommand<bool>(SendMeasurementsList);
             SendMeasurementsItemCommand = new AsyncCommand<MeasurementsItem>(SendMeasurementsItem);
-            UpdateAppCommand = new AsyncCommand<MeasurementsItem>(UpdateApp);
+            UpdateAppCommand = new AsyncCommand(UpdateApp);
             EquipmentControlItem = new EquipmentControlItem();
             MeasurementsItem = new MeasurementsItem();
             CompetitorItems = new ObservableCollection<JudgeCompetitor>();
