@@ -8,6 +8,7 @@ namespace SelreLin.Judge.View {
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SpeedPanel : ValuePanel<decimal> {
         bool _decimalWaiting;
+        bool _tenthsEntered;
 
         public SpeedPanel() {
             InitializeComponent();
@@ -15,6 +16,7 @@ namespace SelreLin.Judge.View {
 
         protected override void OnValueChange(decimal oldValue, decimal newValue) {
             _decimalWaiting = false;
+            _tenthsEntered = false;
             UpdateUI();
         }
 
@@ -44,13 +46,17 @@ namespace SelreLin.Judge.View {
         void AddDigit(string digit) {
             if (ClearOnNext) {
                 Value = 0;
+                _tenthsEntered = false;
             }
 
-            if (Value.IsWhole()) {
+            if (Value.IsWhole() && !_tenthsEntered) {
                 if (_decimalWaiting) {
                     // Only a whole value takes a tenths digit, so one decimal place is the limit:
-                    // 12, ".", 5 gives 12.5, and later digits are ignored.
+                    // 12, ".", 5 gives 12.5, and later digits are ignored. A zero leaves the value
+                    // as it is and raises no OnValueChange, so the flags are set here.
                     Value = Value + (decimal.Parse(digit) / 10);
+                    _decimalWaiting = false;
+                    _tenthsEntered = true;
                 }
                 else if (Value < 1_000) {
                     // This joins the digit as text, so 12 and "3" give 123. Below 1000 keeps it to
@@ -73,6 +79,7 @@ namespace SelreLin.Judge.View {
         }
 
         void Back() {
+            _tenthsEntered = false;
             if (_decimalWaiting) {
                 _decimalWaiting = false;
                 UpdateUI();
