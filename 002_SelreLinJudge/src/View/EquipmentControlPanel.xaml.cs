@@ -18,7 +18,7 @@ namespace SelreLin.Judge.View
     {
         public static readonly BindableProperty ClearOnNextProperty =
             BindableProperty.Create("ClearOnNext", typeof(bool),
-                typeof(DistancePanel), false, BindingMode.OneWay);
+                typeof(EquipmentControlPanel), false, BindingMode.OneWay);
 
         public static readonly BindableProperty CompetitorItemsProperty =
             BindableProperty.Create("CompetitorItems", typeof(IEnumerable),

@@ -12,7 +12,7 @@ namespace SelreLin.Judge.View
             BindableProperty.Create(
                 nameof(Value),
                 typeof(T),
-                typeof(DistancePanel),
+                typeof(ValuePanel<T>),
                 defaultValue: default(T),
                 defaultBindingMode: BindingMode.TwoWay,
                 propertyChanged: OnValueChange);
@@ -21,7 +21,7 @@ namespace SelreLin.Judge.View
             BindableProperty.Create(
                 nameof(ClearOnNext),
                 typeof(bool),
-                typeof(DistancePanel),
+                typeof(ValuePanel<T>),
                 defaultValue: false,
                 defaultBindingMode: BindingMode.TwoWay);
 
