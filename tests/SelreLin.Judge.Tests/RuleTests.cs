@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using dotMorten.Xamarin.Forms;
 using Newtonsoft.Json;
+using SelreLin.Judge.Controls;
 using SelreLin.Judge.Net;
 using Xunit;
 
@@ -98,13 +100,25 @@ namespace SelreLin.Judge.Tests
             for (var i = 1; i <= 6; i++)
             {
                 phone.Tap("Button \"Settings\"");
-                phone.Type("AutoSuggestBox", $"10.0.0.{i}");
+                phone.Type("AutoSuggestBox", $"127.0.0.{i}");
                 phone.Run("back");
             }
 
             phone.Tap("Button \"Settings\"");
-            phone.Type("AutoSuggestBox", "10.0");
-            Assert.EndsWith("suggestions: 0 10.0.0.6 | 1 10.0.0.5 | 2 10.0.0.4 | 3 10.0.0.3 | 4 10.0.0.2", phone.Line("AutoSuggestBox"));
+            phone.Type("AutoSuggestBox", "127.0");
+            Assert.EndsWith("suggestions: 0 127.0.0.6 | 1 127.0.0.5 | 2 127.0.0.4 | 3 127.0.0.3 | 4 127.0.0.2", phone.Line("AutoSuggestBox"));
+        }
+
+        [Fact]
+        public void SuggestionFilterBringsItemsBackWhenTextIsDeleted()
+        {
+            var box = new AutoSuggestBox { ItemsSource = new List<string> { "12", "31", "45" } };
+            box.Behaviors.Add(new AutoSuggestBoxCustomBehavior());
+
+            box.ReportTypedText("1");
+            Assert.Equal(new[] { "12", "31" }, box.ItemsSource);
+            box.ReportTypedText("");
+            Assert.Equal(new[] { "12", "31", "45" }, box.ItemsSource);
         }
 
         [Theory]
