@@ -22,7 +22,7 @@ namespace SelreLin.Judge
 
         private ObservableCollection<EquipmentControlGroup> _groupItems;
 
-        private bool _hasUnsent
+        private bool HasUnsent
         {
             get
             {
@@ -80,14 +80,14 @@ namespace SelreLin.Judge
             btnSend.IsEnabled = hasItems;
 
             // Send while anything is unsent or the list is empty, otherwise Resend.
-            btnSend.Text = !hasItems || _hasUnsent ? i18n.Send : i18n.Resend;
+            btnSend.Text = !hasItems || HasUnsent ? i18n.Send : i18n.Resend;
         }
 
         private async void Send_Clicked(object sender, EventArgs e)
         {
             try
             {
-                if (_hasUnsent)
+                if (HasUnsent)
                 {
                     vm.SendEquipmentControlListCommand?.Execute(false);
 

@@ -19,7 +19,7 @@ namespace SelreLin.Judge
 	{
 		readonly MainVM vm;
 		ObservableCollection<MeasurementsItem> _items;
-		bool _hasUnsent
+		bool HasUnsent
 		{
 			get { return _items.Any(x => !x.Sent); }
 		}
@@ -64,7 +64,7 @@ namespace SelreLin.Judge
 			btnSend.IsEnabled = enabled;
 
 			// Resend appears only when the list is non-empty and every item is already sent.
-			btnSend.Text = !enabled || _hasUnsent ? i18n.Send : i18n.Resend;
+			btnSend.Text = !enabled || HasUnsent ? i18n.Send : i18n.Resend;
 		}
 
 		/// <summary>
@@ -76,7 +76,7 @@ namespace SelreLin.Judge
 			{
 				// Unsent items go out without a prompt and with false. Resending everything needs
 				// confirmation and passes true.
-				if (_hasUnsent)
+				if (HasUnsent)
 				{
 					vm.SendMeasurementsListCommand?.Execute(false);
 					RefreshItems();

@@ -109,7 +109,7 @@ namespace SelreLin.Judge.View
         /// <summary>
         /// A new array is built on every access.
         /// </summary>
-        public string[] _standardReasons =>
+        public string[] StandardReasons =>
             new[]
             {
                 AppResources.Resources.Crotch, AppResources.Resources.Suit, AppResources.Resources.Skis, AppResources.Resources.RedLight, AppResources.Resources.Bib, AppResources.Resources.Other,
@@ -168,7 +168,7 @@ namespace SelreLin.Judge.View
             {
                 // Suggestions open only on typing, so the empty text set by Clear does not open
                 // the list. The reason is stored on every change, including an empty one.
-                txtReason.ItemsSource = _standardReasons;
+                txtReason.ItemsSource = StandardReasons;
             }
 
             EquipmentControlItem.Reason = txtReason.Text;
