@@ -66,10 +66,8 @@ namespace SelreLin.Judge
             // name fall into one group.
             foreach (var roundGroup in vm.EquipmentControlList.GetItems(true).OrderBy(x => x.Round.Order).GroupBy(x => x.Round.Name))
             {
-                var roundItems = new EquipmentControlGroup(roundGroup.Key,
-                    roundGroup.OrderBy(x => x.Competitor.Order));
-
-                _groupItems.Add(roundItems);
+                _groupItems.Add(new EquipmentControlGroup(roundGroup.Key,
+                    roundGroup.OrderBy(x => x.Competitor.Order)));
             }
 
             lstItems.ItemsSource = _groupItems;
@@ -97,9 +95,7 @@ namespace SelreLin.Judge
                 {
                     // Resending everything needs the judge's confirmation; unsent items go out
                     // without asking.
-                    var send = await DisplayAlert(i18n.Resend, i18n.AreYouSure, i18n.Yes, i18n.No);
-
-                    if (send)
+                    if (await DisplayAlert(i18n.Resend, i18n.AreYouSure, i18n.Yes, i18n.No))
                     {
                         vm.SendEquipmentControlListCommand?.Execute(true);
 
@@ -119,9 +115,7 @@ namespace SelreLin.Judge
         {
             try
             {
-                var send = await DisplayAlert(i18n.Clear, i18n.AreYouSure, i18n.Yes, i18n.No);
-
-                if (send)
+                if (await DisplayAlert(i18n.Clear, i18n.AreYouSure, i18n.Yes, i18n.No))
                 {
                     vm.EquipmentControlList.Clear();
 

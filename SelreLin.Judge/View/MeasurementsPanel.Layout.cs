@@ -209,7 +209,7 @@ namespace SelreLin.Judge.View
         private static string Translate(string key)
         {
             // Returns null when the provided value is not a string.
-            return ((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null) as string;
+            return new TranslateExtension { Text = key }.ProvideValue(null) as string;
         }
 
         private static T GetResource<T>(string key)
